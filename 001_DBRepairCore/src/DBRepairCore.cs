@@ -193,7 +193,10 @@ namespace DBRepairCore {
             INVALID_QBW_FILE = 0,
             VALIDE_QBW_FILE = 1,
             QBW_TLG_FILE = 2,
-            QBW_FILE_PERMISSION_DENIED=3
+            QBW_FILE_PERMISSION_DENIED=3,
+            _FS_OK = VALIDE_QBW_FILE,
+            _FS_LOGIN_ERROR = VALIDE_QBW_FILE,
+            _FS_CORRUPTED = QBW_TLG_FILE
         } ;
 
         public delegate void LOGGER(string logMsg);
@@ -904,7 +907,7 @@ namespace DBRepairCore {
                             // so the name is valid and earlier backups are not overwritten unless
                             // they fall in the same second.
                             m_tlgFileName = String.Format(@"{0}\BackupFile\{1}_{2}_{3}",
-                                fInfo.Directory, fInfo.Name, DateTime.Now.ToShortDateString().Replace('/', '_'), DateTime.Now.ToLongTimeString().Replace(':', '_'));
+                                fInfo.Directory, fInfo.Name + ".TLG", DateTime.Now.ToShortDateString().Replace('/', '_'), DateTime.Now.ToLongTimeString().Replace(':', '_'));
                             File.Copy(tlgName, m_tlgFileName, true);
                         }
                     }
