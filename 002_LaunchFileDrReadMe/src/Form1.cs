@@ -333,6 +333,14 @@ namespace LaunchFileDrReadMe
                 {
                     str2 = String.Empty;
                 }
+                catch (PlatformNotSupportedException)
+                {
+                    // Where access control lists can't be read, a file that exists is kept.
+                    if (!File.Exists(str1))
+                    {
+                        str2 = String.Empty;
+                    }
+                }
                 catch (System.Exception)
                 {
                     str2 = String.Empty;
@@ -344,7 +352,7 @@ namespace LaunchFileDrReadMe
         {
             // This connects to the local pipe FDNamedPipeWR. Impersonation level lets the server
             // act with this client's identity.
-            pipeClientRW = new NamedPipeClientStream(@"\\.\pipe",
+            pipeClientRW = new NamedPipeClientStream(".",
                                             "FDNamedPipeWR",
                                             PipeDirection.InOut,
                                             PipeOptions.WriteThrough,
