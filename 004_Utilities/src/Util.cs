@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 namespace Utilities
@@ -9,6 +11,7 @@ namespace Utilities
     {
         private static readonly string[] QB_PROCESSES = { "QBW32" };
         private static readonly string[] DB_PROCESSES = { "QBDBMgrN", "QBDBMgr" };
+        private const string LAST_CF_KEY = "LastCompanyFile=";
 
         /// <summary>
         /// With onlyCheck, answers false while QuickBooks runs and leaves it running; otherwise
@@ -63,6 +66,198 @@ namespace Utilities
             {
                 Logger.WriteToLog("Failed to delete " + path + " : " + e.Message);
             }
+        }
+
+        /// <summary>
+        /// The last checked company file saved in the ini file, or "" when none is saved.
+        /// </summary>
+        public static string GetLastCF(string iniFile)
+        {
+            try
+            {
+                string line = File.ReadLines(iniFile).FirstOrDefault(l => l.StartsWith(LAST_CF_KEY));
+                return line == null ? "" : line.Substring(LAST_CF_KEY.Length);
+            }
+            catch (Exception e)
+            {
+                Logger.WriteToLog("Failed to read " + iniFile + " : " + e.Message);
+                return "";
+            }
+        }
+
+        /// <summary>
+        /// Saves the checked company file in the ini file, written first to the temp file so that
+        /// a failed write leaves the old ini file as it was.
+        /// </summary>
+        public static void SaveState(string lastCompanyFile, string companyFile, string iniFile, string tempFile)
+        {
+            if (String.IsNullOrEmpty(companyFile) || companyFile == lastCompanyFile)
+            {
+                return;
+            }
+            try
+            {
+                string[] lines = File.Exists(iniFile) ? File.ReadAllLines(iniFile) : new string[0];
+                File.WriteAllLines(tempFile, lines.Where(l => !l.StartsWith(LAST_CF_KEY)).Concat(new[] { LAST_CF_KEY + companyFile }));
+                File.Copy(tempFile, iniFile, true);
+                File.Delete(tempFile);
+            }
+            catch (Exception e)
+            {
+                Logger.WriteToLog("Failed to save the last company file: " + e.Message);
+            }
+        }
+
+        /// <summary>
+        /// Copies the company file and its TLG into the BackupFile folder beside them; a path is ""
+        /// where there was nothing to copy.
+        /// </summary>
+        public static void CreateCompanyFileBackup(string companyFile, out string backupFile, out string tlgBackupFile)
+        {
+            backupFile = BackupCopy(companyFile);
+            tlgBackupFile = BackupCopy(companyFile + ".TLG");
+        }
+
+        /// <summary>
+        /// Copies a file into the BackupFile folder beside it, named with the date and time as the
+        /// repair core names its backups. Returns the copy's path, or "" when nothing was copied.
+        /// </summary>
+        internal static string BackupCopy(string file)
+        {
+            try
+            {
+                if (!File.Exists(file))
+                {
+                    return "";
+                }
+                string folder = Path.Combine(Path.GetDirectoryName(file), "BackupFile");
+                Directory.CreateDirectory(folder);
+                string backup = Path.Combine(folder, String.Format("{0}_{1}_{2}", Path.GetFileName(file),
+                    DateTime.Now.ToShortDateString().Replace('/', '_'), DateTime.Now.ToLongTimeString().Replace(':', '_')));
+                File.Copy(file, backup, true);
+                Logger.WriteToLog("Backup of " + file + " : " + backup);
+                return backup;
+            }
+            catch (Exception e)
+            {
+                Logger.WriteToLog("Failed to back up " + file + " : " + e.Message);
+                return "";
+            }
+        }
+
+        public static void OpenURL(string url)
+        {
+            Open(url);
+        }
+
+        public static void ViewFile(string file)
+        {
+            Open(file);
+        }
+
+        public static void ViewBackupFolder(string companyFile)
+        {
+            Open(Path.Combine(Path.GetDirectoryName(companyFile), "BackupFile"));
+        }
+
+        /// <summary>
+        /// Hands a link, file or folder to the system's opener: shell execute on Windows, xdg-open
+        /// elsewhere.
+        /// </summary>
+        private static void Open(string target)
+        {
+            try
+            {
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                {
+                    Process.Start(target);
+                }
+                else
+                {
+                    Process.Start("xdg-open", "\"" + target.Replace('\\', '/') + "\"");
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.WriteToLog("Failed to open " + target + " : " + e.Message);
+            }
+        }
+
+        /// <summary>
+        /// Reads the edition, major version and release from the company file's first line.
+        /// </summary>
+        public static bool GetDataFileVersionInfo(string companyFile, ref QBFileVersionInfo versionInfo)
+        {
+            try
+            {
+                string[] header = File.ReadLines(companyFile).First().Split(' ');
+                uint major, release;
+                if (header.Length >= 4 && header[0] == "QBW" && uint.TryParse(header[1], out major) && uint.TryParse(header[2], out release))
+                {
+                    versionInfo.majorVer = major;
+                    versionInfo.release = release;
+                    versionInfo.flavour = header[3];
+                    versionInfo.stratum = QBFileVersionInfo.StratumOf(header[3]);
+                    return true;
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.WriteToLog("Failed to read the version of " + companyFile + " : " + e.Message);
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Finds the installed QuickBooks of the company file's version, and with matchEdition of
+        /// its edition too; exePath gets its QBW32.EXE.
+        /// </summary>
+        public static bool IsMatchingInstallationFound(string companyFile, bool matchEdition, ref string exePath)
+        {
+            QBFileVersionInfo versionInfo = new QBFileVersionInfo();
+            if (!GetDataFileVersionInfo(companyFile, ref versionInfo))
+            {
+                return false;
+            }
+            foreach (QBProducts.InstalledProductElement product in new QBProducts().InstalledQBProducts)
+            {
+                if (product.MajorVer == versionInfo.majorVer && (!matchEdition || product.Flavour == versionInfo.flavour.ToLowerInvariant()))
+                {
+                    exePath = product.Path;
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public static bool IsQBRunning()
+        {
+            return !DeleteRunningQBProcs(true);
+        }
+
+        public static void StartProcess(string exePath, string file)
+        {
+            try
+            {
+                ProcessStartInfo info = new ProcessStartInfo(exePath, "\"" + file + "\"");
+                info.UseShellExecute = false;
+                Process.Start(info);
+                Logger.WriteToLog("Started " + exePath + " with " + file);
+            }
+            catch (Exception e)
+            {
+                Logger.WriteToLog("Failed to start " + exePath + " : " + e.Message);
+            }
+        }
+
+        public static bool IsValidEmailAddress(string email)
+        {
+            return Regex.IsMatch(email, @"^[^@\s]+@[^@\s]+\.[^@\s.]+$");
+        }
+
+        public static bool IsValidHostName(string hostName)
+        {
+            return Uri.CheckHostName(hostName) != UriHostNameType.Unknown;
         }
 
         /// <summary>
