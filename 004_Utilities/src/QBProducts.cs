@@ -17,8 +17,8 @@ namespace Utilities
         {
             public string Name;
             public string Path;
-            internal uint MajorVer;
-            internal string Flavour;
+            public uint MajorVer;
+            public string Flavour;
         }
 
         private readonly List<InstalledProductElement> m_products = new List<InstalledProductElement>();
