@@ -1,7 +1,14 @@
 using System;
+using System.Collections.Specialized;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
@@ -258,6 +265,90 @@ namespace Utilities
         public static bool IsValidHostName(string hostName)
         {
             return Uri.CheckHostName(hostName) != UriHostNameType.Unknown;
+        }
+
+        /// <summary>
+        /// Whether another process holds the file open.
+        /// </summary>
+        public static bool FileIsInUse(string file)
+        {
+            try
+            {
+                using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                {
+                }
+            }
+            catch (IOException)
+            {
+                return true;
+            }
+            catch (Exception e)
+            {
+                Logger.WriteToLog("Failed to open " + file + " : " + e.Message);
+                return false;
+            }
+            // Where sharing modes don't reach other processes, their open files are looked up.
+            return Environment.OSVersion.Platform == PlatformID.Unix && OpenedElsewhere(Path.GetFullPath(file));
+        }
+
+        private static bool OpenedElsewhere(string file)
+        {
+            string self = Process.GetCurrentProcess().Id.ToString();
+            foreach (string process in Directory.GetDirectories("/proc").Where(d => Path.GetFileName(d).All(Char.IsDigit) && Path.GetFileName(d) != self))
+            {
+                try
+                {
+                    if (Directory.GetFiles(Path.Combine(process, "fd")).Any(fd => ReadLink(fd) == file))
+                    {
+                        return true;
+                    }
+                }
+                catch (Exception)
+                {
+                    // The process ended, or its files can't be read.
+                }
+            }
+            return false;
+        }
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int readlink(string path, byte[] buffer, int size);
+
+        private static string ReadLink(string link)
+        {
+            byte[] buffer = new byte[4096];
+            int length = readlink(link, buffer, buffer.Length);
+            return length > 0 ? Encoding.UTF8.GetString(buffer, 0, length) : "";
+        }
+
+        /// <summary>
+        /// The text between &lt;tag&gt; and &lt;/tag&gt; in an upload progress string, or "".
+        /// </summary>
+        public static string ParseStatusString(string message, string tag)
+        {
+            Match match = Regex.Match(message ?? "", "<" + tag + ">(.*?)</" + tag + ">", RegexOptions.Singleline);
+            return match.Success ? match.Groups[1].Value : "";
+        }
+
+        public static bool IsNetworkAvailable()
+        {
+            return NetworkInterface.GetIsNetworkAvailable();
+        }
+
+        /// <summary>
+        /// Posts a record's public fields as a form to a service and returns its answer.
+        /// </summary>
+        public static string PostRecord(string url, object record)
+        {
+            NameValueCollection values = new NameValueCollection();
+            foreach (FieldInfo field in record.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+            {
+                values[field.Name] = Convert.ToString(field.GetValue(record), CultureInfo.InvariantCulture);
+            }
+            using (WebClient client = new WebClient())
+            {
+                return Encoding.UTF8.GetString(client.UploadValues(url, values));
+            }
         }
 
         /// <summary>
