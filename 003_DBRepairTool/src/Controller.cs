@@ -2743,7 +2743,7 @@ namespace DBRepairTool
             try
             {
                 FDTFileUpload.FDTRequest.FDTRequest resource = new FDTFileUpload.FDTRequest.FDTRequest();
-                resource.Url = "https://fdt.vendor.example/FDTService/FDTRequest.asmx";
+                resource.Url = System.Configuration.ConfigurationManager.AppSettings["RecordServiceUrl"];
                 FDTFileUpload.FDTRequest.DSRecord record = new FDTFileUpload.FDTRequest.DSRecord();
                 record.SessionId = m_ftu.SessionId;
                 record.FirstName = m_custData.FirstName;
