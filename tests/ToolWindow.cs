@@ -11,13 +11,47 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Runs the tool's window on its own UI thread, as Program.Main does, and drives it.
+    /// The one UI thread of the test run: Mono's WinForms posts to the first thread that ran it.
+    /// Its message loop starts again when the tool ends it with Application.Exit.
+    /// </summary>
+    static class UIThread
+    {
+        private static readonly Control s_marshal;
+
+        static UIThread()
+        {
+            ManualResetEvent ready = new ManualResetEvent(false);
+            Control marshal = null;
+            Thread thread = new Thread(() =>
+            {
+                marshal = new Control();
+                marshal.CreateControl();
+                ready.Set();
+                while (true)
+                {
+                    Application.Run();
+                }
+            });
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.WaitOne();
+            s_marshal = marshal;
+        }
+
+        public static void Invoke(Action action)
+        {
+            s_marshal.Invoke(action);
+        }
+    }
+
+    /// <summary>
+    /// Opens the tool's window, as Program.Main does, and drives it.
     /// </summary>
     sealed class ToolWindow : IDisposable
     {
         public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "stubs"));
         public readonly FDTScreen Form;
-        private readonly Thread m_uiThread;
 
         public ToolWindow()
         {
@@ -27,16 +61,14 @@ namespace Tests
                 Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
             }
             Util.DeleteRunningQBProcs(false);
-            FDTScreen form = null;
             ManualResetEvent shown = new ManualResetEvent(false);
-            m_uiThread = new Thread(() =>
+            FDTScreen form = null;
+            UIThread.Invoke(() =>
             {
                 form = new FDTScreen();
                 form.Shown += (sender, e) => shown.Set();
-                Application.Run(form);
+                form.Show();
             });
-            m_uiThread.SetApartmentState(ApartmentState.STA);
-            m_uiThread.Start();
             Assert.True(shown.WaitOne(30000));
             Form = form;
         }
@@ -63,6 +95,19 @@ namespace Tests
             return text;
         }
 
+        /// <summary>Sends the Controller an action from the UI thread, not waiting for what it opens.</summary>
+        public void Act(UserAction action)
+        {
+            Form.BeginInvoke((Action)(() => Controller.NotifyUserAction(action)));
+        }
+
+        public bool Visible(string name)
+        {
+            bool visible = false;
+            Do(() => visible = Get<Control>(name).Visible);
+            return visible;
+        }
+
         public void Type(string name, string text)
         {
             Do(() =>
@@ -73,9 +118,10 @@ namespace Tests
             });
         }
 
+        /// <summary>Clicks a button; what it opens may be modal, so the click is not waited for.</summary>
         public void Click(string name)
         {
-            Do(() => Get<Button>(name).PerformClick());
+            Form.BeginInvoke((Action)(() => Get<Button>(name).PerformClick()));
         }
 
         public void Check(string name)
@@ -88,11 +134,9 @@ namespace Tests
         }
 
         /// <summary>Calls one of the window's own handlers, as a link click or key press does.</summary>
-        public object Handle(string method, params object[] arguments)
+        public void Handle(string method, params object[] arguments)
         {
-            object result = null;
-            Do(() => result = typeof(FDTScreen).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, arguments));
-            return result;
+            Form.BeginInvoke((Action)(() => typeof(FDTScreen).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, arguments)));
         }
 
         public void HotKey(Keys keys)
@@ -132,7 +176,7 @@ namespace Tests
 
         public bool Closed
         {
-            get { return !m_uiThread.IsAlive; }
+            get { return Form.IsDisposed; }
         }
 
         public void Login(string file, string user, string password)
@@ -147,11 +191,7 @@ namespace Tests
 
         public void Dispose()
         {
-            if (!Closed)
-            {
-                Form.BeginInvoke((Action)(() => Form.Close()));
-                m_uiThread.Join(30000);
-            }
+            UIThread.Invoke(() => Form.Close());
             Util.DeleteRunningQBProcs(false);
         }
     }

@@ -114,11 +114,23 @@ namespace DBRepairTool
             }
         }
 
+        /// <summary>
+        /// Shows a screen and records it as the Controller's current one.
+        /// </summary>
         private void SetScreen(Screen screen)
         {
-            OnUIThread(() => ActualSetScreen(screen));
+            OnUIThread(() =>
+            {
+                m_controller.PreviousScreen = m_controller.CurrentScreen;
+                m_controller.CurrentScreen = screen;
+                ActualSetScreen(screen);
+            });
         }
 
+        /// <summary>
+        /// Shows a screen's controls and texts. A message variant shown alone leaves the current
+        /// screen as it was, so its buttons go on acting for that screen.
+        /// </summary>
         private void ActualSetScreen(Screen screen)
         {
             if (screen == Screen.None)
@@ -126,8 +138,6 @@ namespace DBRepairTool
                 Close();
                 return;
             }
-            m_controller.PreviousScreen = m_controller.CurrentScreen;
-            m_controller.CurrentScreen = screen;
             string[] texts = m_screenTexts[BaseScreen(screen)];
             string resultText = texts[1].Length > 0 ? texts[1] : m_controller.DiagResMissingNames + " Rebuild the data in QuickBooks (File > Utilities > Rebuild Data), then run the tool again.";
             SetLabelText(texts[0], resultText);
