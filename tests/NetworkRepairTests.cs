@@ -10,8 +10,6 @@ namespace Tests
 {
     public class NetworkRepairTests
     {
-        private static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "stubs"));
-
         private static NetworkConnectivityStatus HealthyServer()
         {
             NetworkConnectivityStatus status = new NetworkConnectivityStatus();
@@ -57,10 +55,9 @@ namespace Tests
             string ini = TestFiles.Write("QBConnTool.ini", "[DBServer]", "Ports=" + port);
             NetworkRepair repair = new NetworkRepair { iniFile = ini, FileFullName = TestFiles.Write("Acme.QBW", "QBW 22 5 pro 7000") };
 
-            Process server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Stubs, "QuickBooks", "dbserver.py") + "\" \"" + ini + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            Process server = TestFiles.StartStandIn(Path.Combine("QuickBooks", "dbserver.py"), "\"" + ini + "\"");
             try
             {
-                server.StandardOutput.ReadLine();
                 NetworkConnectivityStatus up = repair.CheckNetworkAccessToFile();
                 Assert.True(up.DBServiceReachable);
                 Assert.True(up.HostingMode);
@@ -89,7 +86,7 @@ namespace Tests
         [Fact]
         public void SharingCodesComeFromNetShare()
         {
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            TestFiles.UseStubBin();
             string name = "Share" + Guid.NewGuid().ToString("N");
             string file = Path.Combine(Path.GetDirectoryName(TestFiles.Write("x", "")), name, "Acme.QBW");
             string sameName = Path.Combine(Path.GetDirectoryName(TestFiles.Write("x", "")), name, "Acme.QBW");

@@ -13,7 +13,7 @@ namespace Tests
     public class ProgramTests : IClassFixture<ServicesStandIn>
     {
         private static readonly string QuickBooksLog = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QuickBooks", "QBW32.log");
-        private static readonly string OpenerLog = Path.Combine(ToolWindow.Stubs, "bin", "xdg-open.log");
+        private static readonly string OpenerLog = Path.Combine(TestFiles.Stubs, "bin", "xdg-open.log");
         private readonly ServicesStandIn m_services;
 
         public ProgramTests(ServicesStandIn services)

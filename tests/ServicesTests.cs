@@ -20,10 +20,8 @@ namespace Tests
 
         public ServicesStandIn()
         {
-            string script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "stubs", "services", "server.py"));
             string port = new Uri(ConfigurationManager.AppSettings["UploadServiceUrl"]).Port.ToString();
-            m_server = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" " + port + " \"" + Data + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            m_server.StandardOutput.ReadLine();
+            m_server = TestFiles.StartStandIn(Path.Combine("services", "server.py"), port + " \"" + Data + "\"");
         }
 
         public string Uploaded(string session)

@@ -50,16 +50,12 @@ namespace Tests
     /// </summary>
     sealed class ToolWindow : IDisposable
     {
-        public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "stubs"));
         public readonly FDTScreen Form;
 
         public ToolWindow()
         {
             Environment.SetEnvironmentVariable("APPDATA", Path.GetDirectoryName(TestFiles.Write("x")));
-            if (!Environment.GetEnvironmentVariable("PATH").StartsWith(Path.Combine(Stubs, "bin")))
-            {
-                Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
-            }
+            TestFiles.UseStubBin();
             Util.DeleteRunningQBProcs(false);
             ManualResetEvent shown = new ManualResetEvent(false);
             FDTScreen form = null;

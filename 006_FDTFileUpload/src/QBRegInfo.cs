@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.Linq;
-using System.Net;
-using System.Text;
 using Microsoft.Win32;
 using Utilities;
 
@@ -22,19 +19,18 @@ namespace FDTFileUpload
             public string Message;
         }
 
+        private class LicenceQuery
+        {
+            public string LicenseNo;
+        }
+
         public ValidationResult ValidateRegistration()
         {
             ValidationResult result = new ValidationResult();
             result.LicenseNo = InstalledLicenseNumber();
             try
             {
-                NameValueCollection values = new NameValueCollection();
-                values["LicenseNo"] = result.LicenseNo;
-                string answer;
-                using (WebClient client = new WebClient())
-                {
-                    answer = Encoding.UTF8.GetString(client.UploadValues(ConfigurationManager.AppSettings["EntitlementServiceUrl"], values));
-                }
+                string answer = Util.PostRecord(ConfigurationManager.AppSettings["EntitlementServiceUrl"], new LicenceQuery { LicenseNo = result.LicenseNo });
                 foreach (string line in answer.Split('\n').Select(l => l.Trim()))
                 {
                     if (line.StartsWith("IsValid="))
