@@ -10,7 +10,7 @@ namespace DBRepairTool
     {
         public AdvNetworkSettingsMsg(string message)
         {
-            Text = "QuickBooks File Doctor";
+            Text = "Company File Repair Tool";
             ClientSize = new Size(520, 230);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterParent;

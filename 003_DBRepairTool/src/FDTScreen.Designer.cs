@@ -49,7 +49,7 @@ namespace DBRepairTool
         private void InitializeComponent()
         {
             SuspendLayout();
-            Text = "QuickBooks File Doctor";
+            Text = "Company File Repair Tool";
             ClientSize = new Size(600, 460);
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = false;
