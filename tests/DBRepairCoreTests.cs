@@ -99,7 +99,7 @@ namespace Tests
 
             Assert.Equal(0, m_core.RecoveryDbUsingTlgFile(file, otherLog));
             Assert.Equal(1, m_core.RecoveryDbUsingTlgFile(file, log));
-            Assert.Equal(new[] { "QBW 22 5 pro 7000", "DATA 1", "DATA 2" }, File.ReadAllLines(file));
+            Assert.Equal(new[] { "QBW 22 5 pro 7001", "DATA 1", "DATA 2" }, File.ReadAllLines(file));
         }
 
         [Fact]

@@ -114,8 +114,8 @@ namespace Tests
                 tool.WaitFor(Screen.ProblemFixed);
             }
             string[] lines = File.ReadAllLines(file);
-            Assert.Equal(new[] { "QBW 22 5 pro 7000", "USER Admin secret", "DATA from the ADR copy", "TX 0" }, lines.Take(4));
-            Assert.Equal("TX 39999", lines.Last());
+            Assert.Equal(new[] { "QBW 22 5 pro 47000", "USER Admin secret", "DATA from the ADR copy" }, lines.Take(3));
+            Assert.Equal(Enumerable.Range(0, 40000).Select(i => "TX " + i), lines.Skip(3));
         }
 
         [Fact]

@@ -439,32 +439,48 @@ void UpdateDBCorruptionDixState(int state)
     g_corruptionFixed = state;
 }
 
-/* Replays a transaction log into the company file when both start at the same offset. */
+/* Replays a transaction log into the company file when both start at the same offset. The file's start
+   offset then moves past the log's transactions, so neither that log nor a copy of it fits it again. */
 int RunRecoveryDbOptionsUsingTlgFile(const char *qbwFile, const char *tlgFile)
 {
-    char qoff[260], toff[260], line[4096];
-    FILE *in, *out;
+    char qoff[260], toff[260], line[4096], dst[4096], tmp[4200];
+    FILE *in, *tlg, *out = NULL;
     int n = 0;
     if (GetDbFileStatus(qbwFile, qoff) != 1 || GetDbFileStatus(tlgFile, toff) != 2 || strcmp(qoff, toff) != 0) {
         say(g_log, "FileDiag: %s can't be replayed into %s", tlgFile, qbwFile);
         return 0;
     }
-    in = open_path(tlgFile, "r");
-    out = open_path(qbwFile, "a");
-    if (!in || !out) {
+    unix_path(dst, sizeof dst, qbwFile);
+    snprintf(tmp, sizeof tmp, "%s.fdtmp", dst);
+    in = open_path(qbwFile, "r");
+    tlg = open_path(tlgFile, "r");
+    if (in && tlg)
+        out = open_path(tmp, "w");
+    if (!out) {
         if (in)
             fclose(in);
-        if (out)
-            fclose(out);
+        if (tlg)
+            fclose(tlg);
         return 0;
     }
-    fgets(line, sizeof line, in);
-    while (fgets(line, sizeof line, in)) {
-        fputs(line, out);
+    fgets(line, sizeof line, tlg);
+    while (fgets(line, sizeof line, tlg))
         n++;
-    }
+    rewind(tlg);
+    fgets(line, sizeof line, tlg);
+    fgets(line, sizeof line, in);
+    *strrchr(line, ' ') = 0;
+    fprintf(out, "%s %lld\n", line, atoll(qoff) + n);
+    while (fgets(line, sizeof line, in))
+        fputs(line, out);
+    while (fgets(line, sizeof line, tlg))
+        fputs(line, out);
     fclose(in);
-    fclose(out);
+    fclose(tlg);
+    if (fclose(out) != 0 || rename(tmp, dst) != 0) {
+        unlink(tmp);
+        return 0;
+    }
     say(g_log, "FileDiag: replayed %d transactions from %s into %s", n, tlgFile, qbwFile);
     return 1;
 }
