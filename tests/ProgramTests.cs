@@ -174,7 +174,7 @@ namespace Tests
         [Fact]
         public void NetworkCheckAfterTheFileListsItsResultsAndSharesTheFolder()
         {
-            string file = TestFiles.Write("Shared.QBW", "QBW 22 5 pro 7000", "USER Admin secret");
+            string file = TestFiles.Write("Shared.QBW", "QBW 22 5 pro 7000", "USER Admin secret", "PROBLEM 4 unfixable Damaged transaction pages");
             using (ToolWindow tool = new ToolWindow())
             {
                 tool.Login(file, "Admin", "secret");
@@ -189,9 +189,14 @@ namespace Tests
                 tool.CloseDialog(DialogResult.Cancel);
                 tool.Check("ShareFoldersRadioBtnYes");
                 tool.Click("CancelBtn");
-                tool.WaitFor(Screen.NoProblem);
+                tool.WaitFor(Screen.FixFailed);
                 Assert.Contains("QBDBMgrN not running on this computer.", tool.Text("NetworkResultDetail"));
                 Assert.True(tool.Controller.NetworkCheckStatus.IsCompanyFileFolderShared);
+                tool.Do(() =>
+                {
+                    Control results = tool.Get<Control>("NetworkResultPanel");
+                    Assert.DoesNotContain(tool.Form.Controls.Cast<Control>().Take(tool.Form.Controls.GetChildIndex(results)), c => c.Visible && c.Bounds.IntersectsWith(results.Bounds));
+                });
             }
         }
 

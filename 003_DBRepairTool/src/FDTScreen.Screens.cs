@@ -316,6 +316,8 @@ namespace DBRepairTool
                 m_NetworkResultDispParams = new List<string>();
                 ParseNetworkResultForDisplay();
                 AddNetworkResultWidgets();
+                // The resized NoSuccessPanel reaches below the results' top: they are drawn over it.
+                NetworkResultPanel.BringToFront();
             }
         }
 
