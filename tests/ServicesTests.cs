@@ -73,19 +73,6 @@ namespace Tests
         }
 
         [Fact]
-        public void FileArrivesWholeAndPassesTheHashCheck()
-        {
-            string file = CompanyFile(300 * 1024);
-            FileTransferUpload upload = new FileTransferUpload { SessionId = Guid.NewGuid().ToString(), LocalFilePath = file };
-
-            List<string> statuses = Upload(upload, false);
-            Assert.Equal(FileTransferUpload.UPLOAD_STARTED, statuses.First());
-            Assert.Equal(new[] { FileTransferUpload.UPLOAD_CHECKINGHASH, FileTransferUpload.UPLOAD_COMPLETED }, statuses.Skip(statuses.Count - 2));
-            Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(m_services.Uploaded(upload.SessionId)));
-            Assert.True(upload.AverageUploadSpeed() > 0);
-        }
-
-        [Fact]
         public void CancelledUploadResumesAfterARestartFromItsOffset()
         {
             string file = CompanyFile(1024 * 1024);

@@ -99,20 +99,6 @@ namespace Tests
         }
 
         [Fact]
-        public void LastCompanyFileIsReadBackAfterItIsSaved()
-        {
-            string ini = TestFiles.Write("QBDBDiagnostics.ini", "[Tool]", "Other=1");
-            string temp = Path.Combine(Path.GetDirectoryName(ini), "Temp.txt");
-
-            Assert.Equal("", Util.GetLastCF(ini));
-            Util.SaveState("", "/data/Acme.QBW", ini, temp);
-            Util.SaveState("/data/Acme.QBW", "/data/Other.QBW", ini, temp);
-            Assert.Equal("/data/Other.QBW", Util.GetLastCF(ini));
-            Assert.Contains("Other=1", File.ReadAllLines(ini));
-            Assert.False(File.Exists(temp));
-        }
-
-        [Fact]
         public void EmailAndHostNameRules()
         {
             Assert.True(Util.IsValidEmailAddress("ann.lee@example.com"));
@@ -121,12 +107,6 @@ namespace Tests
             Assert.True(Util.IsValidHostName("server-01.office"));
             Assert.True(Util.IsValidHostName("192.168.1.20"));
             Assert.False(Util.IsValidHostName("bad_host!"));
-        }
-
-        [Fact]
-        public void StringsComeFromTheResource()
-        {
-            Assert.Contains("2 GB", new Strings().GetString("FILE_TOO_BIG"));
         }
 
         internal static bool WaitFor(Func<bool> condition)

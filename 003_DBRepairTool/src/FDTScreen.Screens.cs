@@ -73,7 +73,6 @@ namespace DBRepairTool
             m_controller.StatusMessageChangeEvent += (sender, e) => OnUIThread(() => ShowStatusMessage(e));
             m_controller.CloseAppEvent += () => OnUIThread(Close);
             m_controller.BringAppFrontEvent += () => OnUIThread(Activate);
-            m_controller.NWDiagMsgChangeEvent += (sender, e) => Logger.WriteToLog("Network diagnosis message");
             m_controller.TrackDataEvent += () => OnUIThread(m_controller_TrackDataEvent);
             m_controller.CloseBtnGrayOutEvent += () => OnUIThread(() => CancelBtn.Enabled = false);
             // The status made at start-up only says why the network check can't run.

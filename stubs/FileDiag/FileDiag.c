@@ -246,11 +246,6 @@ void SetColumnReorderRequiredStatus(int status)
     g_colReq = status;
 }
 
-void Clear6130StateForNextRun(void)
-{
-    g_force6130 = 0;
-}
-
 int ValidateUserIdPassword(LOGGER statusUpdateMethod, LOGGER logMethod, const char *filePath, const char *userName,
                            const char *password)
 {
@@ -414,24 +409,6 @@ int ApplyPaddingOffeset(const char *qbwFile)
     if (!g_assertion)
         return 0;
     return rewrite(qbwFile, qbwFile, 1, 0) > 0 ? 1 : -1;
-}
-
-int GetCompUserNamePasw(const char *comp, char *username, char *password1, char *password2)
-{
-    char line[4096];
-    FILE *f = open_path(comp, "r");
-    if (!f)
-        return 0;
-    while (fgets(line, sizeof line, f)) {
-        password1[0] = 0;
-        if (sscanf(line, "USER %255s %255s", username, password1) >= 1) {
-            strcpy(password2, password1);
-            fclose(f);
-            return 1;
-        }
-    }
-    fclose(f);
-    return 0;
 }
 
 void UpdateDBCorruptionDixState(int state)
