@@ -65,6 +65,10 @@ namespace Tests
             Assert.Equal(4UL, m_core.Diagnose_RepairFileIssues(file, "Admin", "", false, false, false));
             Assert.Equal(1, m_core.FileRecoveredState);
             Assert.Equal(new[] { "QBW 22 5 pro 7000", "USER Admin" }, File.ReadAllLines(file));
+
+            string noLogin = TestFiles.Write("NoLogin.QBW", "QBW 22 5 pro 7000", "USER Admin", "ASSERTION 1");
+            Assert.Equal(0UL, new Core().Diagnose_RepairFileIssues(noLogin, "Admin", "", false, false, false));
+            Assert.Equal(new[] { "QBW 22 5 pro 7000", "USER Admin" }, File.ReadAllLines(noLogin));
         }
 
         [Fact]

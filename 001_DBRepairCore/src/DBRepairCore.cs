@@ -47,7 +47,7 @@ namespace DBRepairCore {
             = 0x00000001;
 
         #endregion
-        private StatusUpdater m_progressFunc;
+        private StatusUpdater m_progressFunc = delegate { };
         public bool IsUserAsEvaluatedAdminPermision
         {
             get { return m_UserAsEvaluatedPer; }
@@ -612,8 +612,8 @@ namespace DBRepairCore {
             // kill the database processes while it runs.
             SetTerminateDbProc(m_terminatedbProc);
             string diagBeginLine = "Starting the diagnose for file : " + companyFile;
-            // The status callback is also stored for RunDbInFMode, which calls m_progressFunc
-            // without checking it for null.
+            // The status callback is also stored for RunDbInFMode's messages; before any login
+            // they go nowhere.
             m_progressFunc = m_statusUpdateDelegate;
             Logger.WriteToLog(diagBeginLine);
             // The result is kept in loginFlag. A non-zero value later makes the repair skip its
@@ -736,6 +736,7 @@ namespace DBRepairCore {
                     // The result is forced to 1 so the loop condition keeps running after the
                     // processes are killed.
                     retVal = 1;
+                    assertionCount++;
                     continue;
                 }
                 else if (retVal == 2 && companyFileBackup != null)
@@ -754,8 +755,9 @@ namespace DBRepairCore {
                     }
                     catch (Exception e)
 	 		{
-				// If the backup cannot be copied back, the method returns 0 at once. It does not
-				// restore the working directory or record the corruption state.
+				// If the backup cannot be copied back, the method restores the working directory
+				// and returns 0 at once. It does not record the corruption state.
+				Directory.SetCurrentDirectory(m_curdir);
 				return 0;
 	 		}
                     
@@ -803,12 +805,13 @@ namespace DBRepairCore {
 					             
 				   RemoveReadOnyFileAttribute(companyFile);
 			 	   // This relies on a backup having been made in the loop above. With a null
-			 	   // backup path the copy throws, and the method returns 0.
+			 	   // backup path the copy throws, and the method restores the working directory and returns 0.
 			 	   File.Copy(companyFileBackup, companyFile,true);
 					bIsReadOnly=true;
 					continue;
 				   
 				} catch(Exception e) {
+					 Directory.SetCurrentDirectory(m_curdir);
 					 return 0;
 				}
 		     }
@@ -1198,10 +1201,12 @@ namespace DBRepairCore {
 			} catch(Exception e) {
 				Logger.WriteToLog("Exception occurs  " + e.Message);
 				Logger.WriteToLog("stackTrace " + e.StackTrace);
+				Directory.SetCurrentDirectory(m_curdir);
 				return (UInt64)(QBFD_ERRORS.QBFD_ERROR_DB_ASSERTION);
 			}
 		} else {
 			Logger.WriteToLog("###Failed : QBFD working directory creation failed");
+				Directory.SetCurrentDirectory(m_curdir);
 				return (UInt64)(QBFD_ERRORS.QBFD_ERROR_DB_ASSERTION);
 		}
 			
@@ -1253,6 +1258,7 @@ namespace DBRepairCore {
                     
                 Logger.WriteToLog("Exception occurs  " + e.Message);
                 Logger.WriteToLog("stackTrace " + e.StackTrace);
+                Directory.SetCurrentDirectory(m_curdir);
                 return (UInt64)(QBFD_ERRORS.QBFD_ERROR_DB_ASSERTION);
 	     }
 	// This is reached only after a successful copy, so the loop runs at most twice.
@@ -1424,8 +1430,7 @@ namespace DBRepairCore {
                     }
 
 
-            // The caller's current directory is put back only on this path. The early returns
-            // above leave it set to the application base folder.
+            // The caller's current directory is put back, as on the early returns above.
             Directory.SetCurrentDirectory(m_curdir);
             Logger.WriteToLog("Exist Diagnose_RepairFileIssues....");
 
