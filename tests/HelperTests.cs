@@ -29,7 +29,7 @@ namespace Tests
         [Fact]
         public void StreamStringFramesWithATwoByteLengthCappedAt65535()
         {
-            MemoryStream stream = new MemoryStream();
+            MemoryStream stream = new ShortReads();
             StreamString framing = new StreamString(stream);
 
             Assert.Equal(302, framing.WriteString(new string('a', 300)));
@@ -42,6 +42,15 @@ namespace Tests
             stream.Position = 0;
             Assert.Equal(new string('a', 300), framing.ReadString());
             Assert.Equal(new string('b', 65535), framing.ReadString());
+        }
+
+        /// <summary>A stream that hands back at most 4096 bytes a read, as a pipe may.</summary>
+        private class ShortReads : MemoryStream
+        {
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 4096));
+            }
         }
 
         /// <summary>Waits up to ten seconds for the helper process to be running, or gone.</summary>

@@ -87,7 +87,10 @@ namespace LaunchFileDrReadMe
             len = this.ioStream.ReadByte() * 256;
             len += this.ioStream.ReadByte();
             byte[] inBuffer = new byte[len];
-            ioStream.Read(inBuffer, 0, len);
+            for (int read = 0, count = 1; read < len && count > 0; read += count)
+            {
+                count = ioStream.Read(inBuffer, read, len - read);
+            }
 
             return System.Text.Encoding.UTF8.GetString(inBuffer);
         }
