@@ -1180,7 +1180,7 @@ namespace DBRepairTool
         {
             // Paths beginning with a backslash are network paths, so the local sharing offer is
             // skipped for them.
-            if (NetworkCheckStatus != null && !NetworkCheckStatus.IsCompanyFileFolderShared && !CompanyFileFullPath.StartsWith(@"\"))
+            if (NetworkCheckStatus != null && !NetworkCheckStatus.IsCompanyFileFolderShared && !CompanyFileFullPath.StartsWith(@"\") && !m_NWCore.IsWorkStation())
             {
                 if (!m_NWCore.IsWorkStation())
                 {
@@ -1823,7 +1823,7 @@ namespace DBRepairTool
                             DoADRCheck();
                             if (m_registrationValidation.IsValid)
                             {
-                                if (m_adr.ADRFound)
+                                if (m_adr != null && m_adr.ADRFound)
                                 {
                                     GoToScreen(Screen.FixFailedWithADRAndUpload);
                                     UpdateProgress(m_adr.ADRCopyCreationTime.ToString("MM/dd/yyyy h:mm tt"));
@@ -1835,7 +1835,7 @@ namespace DBRepairTool
                             }
                             else
                             {
-                                if (m_adr.ADRFound)
+                                if (m_adr != null && m_adr.ADRFound)
                                 {
                                     GoToScreen(Screen.FixFailedWithADR);
                                     UpdateProgress(m_adr.ADRCopyCreationTime.ToString("MM/dd/yyyy h:mm tt"));
@@ -2356,6 +2356,7 @@ namespace DBRepairTool
                 return;
             }
             CompanyFileFullPath = fileName;
+            m_adr = null;
 
             if (GetQualifiedFileName())
             {
@@ -3162,9 +3163,10 @@ namespace DBRepairTool
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-
+                    Logger.WriteToLog("ADR copy check failed : " + e.Message);
+                    goto Cleanup;
                 }
                 Logger.WriteToLog("trying to restore company file");
                 string backupFileTemp = "";

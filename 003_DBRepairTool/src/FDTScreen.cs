@@ -498,9 +498,11 @@ namespace DBRepairTool
                     }
                     else
                     {
-                        // This branch also runs when NetworkCheckStatus is null, and this line
-                        // reads it without a check.
-                        m_controller.NetworkCheckStatus.IsCompanyFileFolderShared = false;
+                        // This branch also runs when NetworkCheckStatus is null.
+                        if (m_controller.NetworkCheckStatus != null)
+                        {
+                            m_controller.NetworkCheckStatus.IsCompanyFileFolderShared = false;
+                        }
                         m_controller_TrackDataEvent();
                     }
                 }
