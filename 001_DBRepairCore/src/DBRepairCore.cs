@@ -805,7 +805,8 @@ namespace DBRepairCore {
 					             
 				   RemoveReadOnyFileAttribute(companyFile);
 			 	   // This relies on a backup having been made in the loop above. With a null
-			 	   // backup path the copy throws, and the method restores the working directory and returns 0.
+			 	   // backup path the copy throws, and the method restores the working directory
+			 	   // and returns 0.
 			 	   File.Copy(companyFileBackup, companyFile,true);
 					bIsReadOnly=true;
 					continue;
