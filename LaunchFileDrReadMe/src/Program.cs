@@ -15,7 +15,7 @@ using System.Windows.Forms;
 
 namespace LaunchFileDrReadMe
 {
-    //This is the installer class (Task Action:Install)
+    //This is the installer class
     [RunInstaller(true)]
     public class Installer1 : Installer
     {
@@ -103,7 +103,7 @@ namespace LaunchFileDrReadMe
             // bytes. For example, 300 bytes are sent as 0x01, 0x2C and then the payload.
             if (len > UInt16.MaxValue)
             {
-                len = (int)UInt16.MaxValue;
+                len = UInt16.MaxValue;
             }
             ioStream.WriteByte((byte)(len / 256));
             ioStream.WriteByte((byte)(len & 255));
@@ -289,67 +289,64 @@ namespace LaunchFileDrReadMe
         }
         private string GetQualifiedFileName(string inputfile)
         {
-            string str1 = inputfile;
-            string str2 = String.Empty;
+            string fileName = inputfile;
+            string qualifiedName = String.Empty;
             if (inputfile.Equals(""))
             {
-                return str2;
+                return qualifiedName;
             }
             // A path that already starts with \\ is kept as it is. For any other path, if no
             // network name is found, the local path is used unchanged.
-            if (!str1.StartsWith(@"\\"))
+            if (!fileName.StartsWith(@"\\"))
             {
                 StringBuilder sb = new StringBuilder("");
-                if (GetUncPathFromLocalPath(str1, sb) == NO_ERROR && sb.Length > 0)
+                if (GetUncPathFromLocalPath(fileName, sb) == NO_ERROR && sb.Length > 0)
                 {
-                    str1 = sb.ToString();
+                    fileName = sb.ToString();
                 }
             }
-            str2 = str1;
-            if (!(File.Exists(str1)))
+            qualifiedName = fileName;
+            if (!(File.Exists(fileName)))
             {
-                string temp = str1;
+                string temp = fileName;
                 int index = temp.LastIndexOf('.');
                 // A name whose last dot follows a space is retried with the space and extension
                 // replaced by .QBW. For example, \\srv\share\Acme .ND becomes
                 // \\srv\share\Acme.QBW. The index > 0 check keeps index - 1 in range.
-                if (index > 0 && str1[index - 1] == ' ')
+                if (index > 0 && fileName[index - 1] == ' ')
                 {
                     temp = temp.Substring(0, index - 1);
                     temp += @".QBW";
-                    str1 = temp;
-                    if (File.Exists(str1))
+                    fileName = temp;
+                    if (File.Exists(fileName))
                     {
-                        str2 = str1;
+                        qualifiedName = fileName;
                     }
                 }
-                FileInfo f = null;
-                System.Security.AccessControl.FileSecurity fs = null;
                 // This runs only when the first path was not found. Any failure to read the access
                 // control list empties the result, and RunClient then replies "N/A".
                 try
                 {
-                    f = new FileInfo(str1);
-                    fs = f.GetAccessControl();
+                    new FileInfo(fileName).GetAccessControl();
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    str2 = String.Empty;
+                    qualifiedName = String.Empty;
                 }
                 catch (PlatformNotSupportedException)
                 {
                     // Where access control lists can't be read, a file that exists is kept.
-                    if (!File.Exists(str1))
+                    if (!File.Exists(fileName))
                     {
-                        str2 = String.Empty;
+                        qualifiedName = String.Empty;
                     }
                 }
                 catch (System.Exception)
                 {
-                    str2 = String.Empty;
+                    qualifiedName = String.Empty;
                 }
             }
-            return str2;
+            return qualifiedName;
         }
         public Program()
         {
@@ -396,7 +393,7 @@ namespace LaunchFileDrReadMe
         public void RunClient()
         {
             string readBuffer = String.Empty;
-            bool Run_Client = true;
+            bool runClient = true;
 
             // Client works on the named pipe until all messages from server are delivered ...
             do
@@ -443,7 +440,7 @@ namespace LaunchFileDrReadMe
                         // EXIT is the only command that ends the loop while the pipe is still
                         // connected.
                         case "EXIT":                // Terminate the Client on Server EXIT command ...
-                            Run_Client = false;
+                            runClient = false;
                             break;
                         case "FileDiag":
                             try
@@ -485,10 +482,10 @@ namespace LaunchFileDrReadMe
                             readBuffer = ReadFromServer();
                             if (!string.IsNullOrEmpty(readBuffer))
                             {
-                                string UNCPATH_str = GetQualifiedFileName(readBuffer);
-                                if (!String.IsNullOrEmpty(UNCPATH_str))
+                                string uncPath = GetQualifiedFileName(readBuffer);
+                                if (!String.IsNullOrEmpty(uncPath))
                                 {
-                                    WriteToServer(UNCPATH_str);
+                                    WriteToServer(uncPath);
                                 }
                                 else
                                 {
@@ -503,11 +500,11 @@ namespace LaunchFileDrReadMe
                     }
                 }
                 if (!pipeClientRW.IsConnected)
-                { Run_Client = false; }
+                { runClient = false; }
 
-            } while (Run_Client);
+            } while (runClient);
         }
-        public void DissConnect()
+        public void Disconnect()
         {
             try
             {
@@ -526,7 +523,7 @@ namespace LaunchFileDrReadMe
                 Program p = new Program();
                 p.ConnectToServer();
                 p.RunClient();
-                p.DissConnect();
+                p.Disconnect();
             }
         }
     }
