@@ -86,9 +86,9 @@ namespace Tests
         public void HealthStatusAndOffsetComeFromTheFirstLine()
         {
             string offset = "";
-            Assert.Equal(Core.QBW_FILE_STATE._FS_OK, m_core.GetFileHealthStatus(TestFiles.Write("A.QBW", "QBW 22 5 pro 7000"), ref offset));
+            Assert.Equal(Core.QBW_FILE_STATE.VALIDE_QBW_FILE, m_core.GetFileHealthStatus(TestFiles.Write("A.QBW", "QBW 22 5 pro 7000"), ref offset));
             Assert.Equal("7000", offset);
-            Assert.Equal(Core.QBW_FILE_STATE._FS_CORRUPTED, m_core.GetFileHealthStatus(TestFiles.Write("A.QBW.TLG", "TLG 6000", "T 1"), ref offset));
+            Assert.Equal(Core.QBW_FILE_STATE.QBW_TLG_FILE, m_core.GetFileHealthStatus(TestFiles.Write("A.QBW.TLG", "TLG 6000", "T 1"), ref offset));
             Assert.Equal("6000", offset);
             Assert.Equal(Core.QBW_FILE_STATE.INVALID_QBW_FILE, m_core.GetFileHealthStatus(TestFiles.Write("B.QBW", "%%garbage"), ref offset));
             Assert.Equal("", offset);

@@ -193,10 +193,7 @@ namespace DBRepairCore {
             INVALID_QBW_FILE = 0,
             VALIDE_QBW_FILE = 1,
             QBW_TLG_FILE = 2,
-            QBW_FILE_PERMISSION_DENIED=3,
-            _FS_OK = VALIDE_QBW_FILE,
-            _FS_LOGIN_ERROR = VALIDE_QBW_FILE,
-            _FS_CORRUPTED = QBW_TLG_FILE
+            QBW_FILE_PERMISSION_DENIED=3
         } ;
 
         public delegate void LOGGER(string logMsg);
@@ -240,7 +237,7 @@ namespace DBRepairCore {
         /// These delegates are static fields so the native code always has a live callback that the
         /// garbage collector will not collect.
         /// </summary>
-        public static LOGGER m_delegate = new LOGGER(logMethod);
+        public static LOGGER m_logDelegate = new LOGGER(logMethod);
         public static TerminateDbProc m_terminatedbProc = new TerminateDbProc(terminateDbProc);
 
 
@@ -317,7 +314,7 @@ namespace DBRepairCore {
 
         private bool m_fileOlderThanQB2011 = false;
         private string recovered_fileName = "";
-        private bool uneve = false;
+        private bool m_nonPrivilegedProcStarted = false;
 
         public static void logMethod(String logMsg)
         {
@@ -344,7 +341,7 @@ namespace DBRepairCore {
 
         public string bCompanyFileName { get; set; }
 
-        public string bTlgFileNmae { get; set; }
+        public string bTlgFileName { get; set; }
 
         public bool isFileOlderThanQB2011
         {
@@ -377,27 +374,23 @@ namespace DBRepairCore {
 
         public static string GetColumnOrderFixStatusString()
         {
-            IntPtr ptr = GetColumnOrderFixStatus();
-            return Marshal.PtrToStringAnsi(ptr);
+            return Marshal.PtrToStringAnsi(GetColumnOrderFixStatus());
         }
         public static string GetColumnOrderFixErrorMessageString()
          {
-            IntPtr ptr = GetColumnOrderFixErrorMessage();
-            return Marshal.PtrToStringAnsi(ptr);
+            return Marshal.PtrToStringAnsi(GetColumnOrderFixErrorMessage());
         }
 
         public static string GetNameInfoDetailString()
         {
-            IntPtr ptr = GetNameInfoDetail();
-            return Marshal.PtrToStringAnsi(ptr);
+            return Marshal.PtrToStringAnsi(GetNameInfoDetail());
         }
 
         public bool isValidDB{get;set;}
 
         public int GetPublications()
         {
-            int publications = GetNumberOfPublications();
-            return publications;
+            return GetNumberOfPublications();
         }
         public bool ShouldShowNameListFixMessage()
        {
@@ -456,12 +449,11 @@ namespace DBRepairCore {
             null, /* password = NULL */
             null, /* Domain / User */
             iFlags);
-            // Any positive result counts as a failure. The second try adds 0x18, which equals
-            // CONNECT_INTERACTIVE (0x8) plus CONNECT_PROMPT (0x10), so the user can be asked for
-            // credentials.
+            // Any positive result counts as a failure. The second try adds CONNECT_INTERACTIVE and
+            // CONNECT_PROMPT, so the user can be asked for credentials.
             if (ret > 0)
             {
-                iFlags += 0x00000018;
+                iFlags += CONNECT_INTERACTIVE | CONNECT_PROMPT;
                 ret = DBRepairCore.WNetAddConnection2A
                 (
                 ref structNetRes,
@@ -500,7 +492,7 @@ namespace DBRepairCore {
                 {
                     result = DBRepairCore.WNetGetUniversalName(localPath,
                     UNIVERSAL_NAME_INFO_LEVEL, pBuffer, ref nSize);
-                    if (0 == result)
+                    if (NO_ERROR == result)
                     {
                         // The struct is read before the buffer is freed in finally, because its
                         // string points into that buffer.
@@ -515,7 +507,7 @@ namespace DBRepairCore {
 
             // The UNC path is appended only on success. The caller's StringBuilder is left
             // unchanged otherwise, and the Win32 error code is returned.
-            if (0 == result)
+            if (NO_ERROR == result)
             {
                 uncPath.Append(universalNameInfo.lpUniversalName);
             }
@@ -556,11 +548,11 @@ namespace DBRepairCore {
 
         public void GetCompanyFileInformation(ref string fileVersion, ref string fileReleaseNumber)
         {
-            StringBuilder fileVersionBuil = new StringBuilder(256);
-            StringBuilder fileReleaseNumberBuill = new StringBuilder(256);
-            GetCompanyFileInfo(fileVersionBuil, fileReleaseNumberBuill);
+            StringBuilder fileVersionBuilder = new StringBuilder(256);
+            StringBuilder fileReleaseNumberBuilder = new StringBuilder(256);
+            GetCompanyFileInfo(fileVersionBuilder, fileReleaseNumberBuilder);
             string qbPrefix = "QuickBooks ";
-            fileVersion = fileVersionBuil.ToString();
+            fileVersion = fileVersionBuilder.ToString();
             // The native version string must be a whole number, or int.Parse throws. Subtracting
             // 10 and adding 2000 turns "27" into "QuickBooks 2017".
             int fileVer = int.Parse(fileVersion);
@@ -569,14 +561,14 @@ namespace DBRepairCore {
             fileVersion = qbPrefix + fileVer.ToString();
             // For example, a release number "3" becomes "R3".
             fileReleaseNumber = "R";
-            fileReleaseNumber += fileReleaseNumberBuill.ToString();
+            fileReleaseNumber += fileReleaseNumberBuilder.ToString();
         }
 
         public void GetCFQBFlavour(ref string qbFlavour)
         {
-            StringBuilder qbFlavourBuil = new StringBuilder(256);
-            GetQBFlavour(qbFlavourBuil);
-            qbFlavour = qbFlavourBuil.ToString();
+            StringBuilder qbFlavourBuilder = new StringBuilder(256);
+            GetQBFlavour(qbFlavourBuilder);
+            qbFlavour = qbFlavourBuilder.ToString();
         }
 
         public void GetCFGUIDAndDBVersion(ref string fileGUID, ref string dbVersion)
@@ -593,7 +585,7 @@ namespace DBRepairCore {
             string diagBeginLine = "Starting the diagnose for file : " + companyFile;
             Logger.WriteToFileInfo(diagBeginLine);
             string retCode = DBRepairCore.FAILURE;
-            int iRetCode = DiagnoseProblem(m_delegate, companyFile);
+            int iRetCode = DiagnoseProblem(m_logDelegate, companyFile);
             string driverEndLine = "Diagnose Completed for file : " + companyFile;
             Logger.WriteToFileInfo(driverEndLine);
 
@@ -606,7 +598,7 @@ namespace DBRepairCore {
             return retCode;
         }
 
-        public int ValidateUserIdPwd(StatusUpdater m_statusUpdateDelegate, string companyFile, string userName, string password)
+        public int ValidateUserIdPwd(StatusUpdater statusUpdateDelegate, string companyFile, string userName, string password)
         {
             // The termination callback is registered before validation, so the native side can
             // kill the database processes while it runs.
@@ -614,11 +606,11 @@ namespace DBRepairCore {
             string diagBeginLine = "Starting the diagnose for file : " + companyFile;
             // The status callback is also stored for RunDbInFMode's messages; before any login
             // they go nowhere.
-            m_progressFunc = m_statusUpdateDelegate;
+            m_progressFunc = statusUpdateDelegate;
             Logger.WriteToLog(diagBeginLine);
             // The result is kept in loginFlag. A non-zero value later makes the repair skip its
             // assertion check.
-            loginFlag = ValidateUserIdPassword(m_statusUpdateDelegate, m_delegate, companyFile, userName, password);
+            loginFlag = ValidateUserIdPassword(statusUpdateDelegate, m_logDelegate, companyFile, userName, password);
 
             return loginFlag;
         }
@@ -629,8 +621,7 @@ namespace DBRepairCore {
         }
         public int RepairLogin()
         {
-            int iRetCode = RepairDatabaseFile(true, false);
-            return iRetCode;
+            return RepairDatabaseFile(true, false);
         }
 
         public string RepairCompanyFile(bool force6130fix)
@@ -675,7 +666,7 @@ namespace DBRepairCore {
         }
 
        
-        private void RemoveReadOnyFileAttribute(string companyFile)
+        private void RemoveReadOnlyFileAttribute(string companyFile)
         {
             try
             {
@@ -690,16 +681,15 @@ namespace DBRepairCore {
         }
         public int RunDbInFMode(string companyFile)
         {
-            bool bIsReadOnly = false;
+            bool bBackupRestored = false;
             // The database version is chosen from the current directory before it is changed on
             // the next lines.
             SetSystemQBDbVersion();
-              string m_curdir = Directory.GetCurrentDirectory();
+              string curDir = Directory.GetCurrentDirectory();
             SetTerminateDbProc(m_terminatedbProc);
             // The native engine is run with the application base folder as its current directory.
             // The locations of the dblib version files are checked relative to it.
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
-	 	string m_cdir=Directory.GetCurrentDirectory();
 	 	
             Util.DeleteRunningQBProcs(false);
             Util.KillDbProc();
@@ -713,7 +703,7 @@ namespace DBRepairCore {
             string tlgFile = companyFile + ".TLG";
             string companyFileBackup = null;
 
-            RemoveReadOnyFileAttribute(companyFile);
+            RemoveReadOnlyFileAttribute(companyFile);
             m_progressFunc("Please wait, We are trying to recover your damaged compnay file...");
             // This loop runs at most 100 passes. A result of 0 ends it. A result of -1 kills the
             // processes that may hold the file and tries again. A result of 2 restores the backup
@@ -741,7 +731,7 @@ namespace DBRepairCore {
                 }
                 else if (retVal == 2 && companyFileBackup != null)
                 {
-	            RemoveReadOnyFileAttribute(companyFile);
+	            RemoveReadOnlyFileAttribute(companyFile);
                     try
                     {
 
@@ -757,7 +747,7 @@ namespace DBRepairCore {
 	 		{
 				// If the backup cannot be copied back, the method restores the working directory
 				// and returns 0 at once. It does not record the corruption state.
-				Directory.SetCurrentDirectory(m_curdir);
+				Directory.SetCurrentDirectory(curDir);
 				return 0;
 	 		}
                     
@@ -770,7 +760,7 @@ namespace DBRepairCore {
                     {
                         try
                         {
-						    RemoveReadOnyFileAttribute(companyFileBackup);
+						    RemoveReadOnlyFileAttribute(companyFileBackup);
 					        File.Delete(companyFileBackup);
                         }
                         catch (Exception)
@@ -788,7 +778,7 @@ namespace DBRepairCore {
 
             // The file counts as recovered only when opening it in F then M mode leaves a .TLG
             // file beside it. If not, the file is restored from the backup once and tried again;
-            // bIsReadOnly stops a second retry.
+            // bBackupRestored stops a second retry.
             while (true)
             {
                 RunDbinFMode(companyFile);
@@ -799,20 +789,20 @@ namespace DBRepairCore {
                     Logger.WriteToLog("TLG file exist and recovery sucess");
                     break;
                 }
-		       if (bIsReadOnly==false)
+		       if (bBackupRestored==false)
 		     {
 				try {
 					             
-				   RemoveReadOnyFileAttribute(companyFile);
+				   RemoveReadOnlyFileAttribute(companyFile);
 			 	   // This relies on a backup having been made in the loop above. With a null
 			 	   // backup path the copy throws, and the method restores the working directory
 			 	   // and returns 0.
 			 	   File.Copy(companyFileBackup, companyFile,true);
-					bIsReadOnly=true;
+					bBackupRestored=true;
 					continue;
 				   
 				} catch(Exception e) {
-					 Directory.SetCurrentDirectory(m_curdir);
+					 Directory.SetCurrentDirectory(curDir);
 					 return 0;
 				}
 		     }
@@ -822,7 +812,7 @@ namespace DBRepairCore {
             }
 
             Util.KillDbProc();
-	 	Directory.SetCurrentDirectory(m_curdir);
+	 	Directory.SetCurrentDirectory(curDir);
             // The native side is told 1 only for a confirmed recovery; every other result is
             // stored as 0.
             UpdateDBCorruptionDixState(retVal == 1 ? 1 : 0);
@@ -834,7 +824,7 @@ namespace DBRepairCore {
             int returnCode = 0;
             string companyFileBackup = null;
             Util.KillDbProc();
-             string m_curdir = Directory.GetCurrentDirectory();
+             string curDir = Directory.GetCurrentDirectory();
             string companyfile_copy = "";
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
             SetTerminateDbProc(m_terminatedbProc);
@@ -846,7 +836,7 @@ namespace DBRepairCore {
                 // whenever the result stays 0.
                 companyFileBackup = BackupQBWFile(companyfile);
                 RunDbinMmode(companyfile);
-                if (this.CheckAndRepairePartillyCorruptedFile(companyfile, statusUpdateDelegate, userName, password) == 1)
+                if (this.CheckAndRepairPartiallyCorruptedFile(companyfile, statusUpdateDelegate, userName, password) == 1)
                 {
                     this.CleanTempFiles();
                     returnCode = this.ValidateUserIdPwd(statusUpdateDelegate, companyfile, userName, password);
@@ -861,7 +851,7 @@ namespace DBRepairCore {
                 {
                     try
                     {
-                        RemoveReadOnyFileAttribute(companyfile);
+                        RemoveReadOnlyFileAttribute(companyfile);
                         File.Delete(companyfile);
                     }
                     catch (Exception e) { }
@@ -873,14 +863,14 @@ namespace DBRepairCore {
  
                 }
             }
-            Directory.SetCurrentDirectory(m_curdir);
+            Directory.SetCurrentDirectory(curDir);
             return returnCode;
         }
 
-        public int CheckAndRepairePartillyCorruptedFile(string companyfile, StatusUpdater statusUpdateDelegate, string userName, string password)
+        public int CheckAndRepairPartiallyCorruptedFile(string companyfile, StatusUpdater statusUpdateDelegate, string userName, string password)
         {
             Logger.WriteToLog("Invalid DB...trying for recovery options");
-            return ValidateAndRepaireDbFile(statusUpdateDelegate, m_delegate, companyfile);
+            return ValidateAndRepaireDbFile(statusUpdateDelegate, m_logDelegate, companyfile);
         }
         public int RecoveryDbUsingTlgFile(string qbwFile, string tlgFile)
         {
@@ -943,14 +933,14 @@ namespace DBRepairCore {
                         {
                             Directory.CreateDirectory(fInfo.Directory + @"\BackupFile");
                         }
-                        String tlgName = String.Format(@"{0}\{1}", fInfo.Directory, fInfo.Name);
-                        if (File.Exists(tlgName))
+                        String qbwName = String.Format(@"{0}\{1}", fInfo.Directory, fInfo.Name);
+                        if (File.Exists(qbwName))
                         {
                             // A copy is made in the BackupFile folder next to the file, named with
                             // the date and time in the same way as the TLG backup.
                             backupPath = String.Format(@"{0}\BackupFile\{1}_{2}_{3}",
                                 fInfo.Directory, fInfo.Name, DateTime.Now.ToShortDateString().Replace('/', '_'), DateTime.Now.ToLongTimeString().Replace(':', '_'));
-                            File.Copy(tlgName, backupPath, true);
+                            File.Copy(qbwName, backupPath, true);
                         }
                     }
 
@@ -1046,7 +1036,7 @@ namespace DBRepairCore {
                 }
                 // This is set even when the process failed to start, so later calls still go
                 // through evProc.
-                uneve = true;
+                m_nonPrivilegedProcStarted = true;
             }
             catch (Exception e)
             {
@@ -1067,7 +1057,7 @@ namespace DBRepairCore {
             string uncFileName = String.Empty;
             // A UNC lookup is tried only when the unprivileged process has been started and the
             // path is not visible locally. Otherwise the result is false.
-            if (uneve && !File.Exists(fileName))
+            if (m_nonPrivilegedProcStarted && !File.Exists(fileName))
             {
                 if (!evProc.StopClient(false))
                 {
@@ -1093,7 +1083,7 @@ namespace DBRepairCore {
         public string GetNWFilePath(string fileName)
         {
             // A client that does not answer is restarted before the UNC path is asked for.
-            if (uneve &&!evProc.StopClient(false))
+            if (m_nonPrivilegedProcStarted &&!evProc.StopClient(false))
             {
                 try
                 {
@@ -1108,7 +1098,7 @@ namespace DBRepairCore {
                 }
             }
             // When the unprivileged process was never started, this returns an empty string.
-            if (!uneve)
+            if (!m_nonPrivilegedProcStarted)
             {
                 return String.Empty;
             }
@@ -1118,7 +1108,7 @@ namespace DBRepairCore {
         public string OpenUnEvaFileDiag()
         {
             string uncFileName = String.Empty;
-            if (uneve)
+            if (m_nonPrivilegedProcStarted)
             {
                 // The client is stopped first and then checked. If it does not answer, the server
                 // is restarted before the file is opened.
@@ -1140,7 +1130,7 @@ namespace DBRepairCore {
                 uncFileName = evProc.GetAndOpenFileDiag();
                 Logger.WriteToLog("WIN10 UNC fileName : " + uncFileName);
             }
-            if (!uneve)
+            if (!m_nonPrivilegedProcStarted)
             {
                 // This fixed string tells the caller that no unprivileged process is running.
                 return "LunchDef";
@@ -1173,13 +1163,13 @@ namespace DBRepairCore {
         }
 
         public UInt64 Diagnose_RepairFileIssues(string qbwFile, string userName, string password,
-             bool m_forceFix6130,
+             bool forceFix6130,
              bool bForceUR, bool autoUpgradeFlag)
         {
             UInt64 qbfd_error = 0;
-            string m_workingDir = "";
+            string workingDir = "";
             string companyFile = qbwFile;
-            string m_curdir=Directory.GetCurrentDirectory();
+            string curDir=Directory.GetCurrentDirectory();
             string companyFile_orig = qbwFile;
             bool dirAlreadyExist = false;
             bool repairSkipped = false;
@@ -1202,12 +1192,12 @@ namespace DBRepairCore {
 			} catch(Exception e) {
 				Logger.WriteToLog("Exception occurs  " + e.Message);
 				Logger.WriteToLog("stackTrace " + e.StackTrace);
-				Directory.SetCurrentDirectory(m_curdir);
+				Directory.SetCurrentDirectory(curDir);
 				return (UInt64)(QBFD_ERRORS.QBFD_ERROR_DB_ASSERTION);
 			}
 		} else {
 			Logger.WriteToLog("###Failed : QBFD working directory creation failed");
-				Directory.SetCurrentDirectory(m_curdir);
+				Directory.SetCurrentDirectory(curDir);
 				return (UInt64)(QBFD_ERRORS.QBFD_ERROR_DB_ASSERTION);
 		}
 			
@@ -1220,27 +1210,26 @@ namespace DBRepairCore {
                 FileInfo fInfo = new FileInfo(qbwFile);
                 if (fInfo != null)
                 {
-                    String folderName = String.Format(@"{0}", fInfo.Directory);
                     if (dirAlreadyExist == false)
-                        m_workingDir = String.Format(@"{0}\WorkingDir", fInfo.Directory);
+                        workingDir = String.Format(@"{0}\WorkingDir", fInfo.Directory);
                     else
-                        m_workingDir = String.Format(@"{0}\WorkingDir{1}", fInfo.Directory, new Random().Next(0,1000));
-                    if (Directory.Exists(m_workingDir))
+                        workingDir = String.Format(@"{0}\WorkingDir{1}", fInfo.Directory, new Random().Next(0,1000));
+                    if (Directory.Exists(workingDir))
                     {
-			  	Util.DeleteDirectory(m_workingDir, true);
+			  	Util.DeleteDirectory(workingDir, true);
 	 			Thread.Sleep(1000);
                     }
 		    Thread.Sleep(500);
-                    Directory.CreateDirectory(m_workingDir);
-                    companyFile = String.Format(@"{0}\qbfdInfile.qbw", m_workingDir);
+                    Directory.CreateDirectory(workingDir);
+                    companyFile = String.Format(@"{0}\qbfdInfile.qbw", workingDir);
                     if (File.Exists(companyFile))
                     {
-                        RemoveReadOnyFileAttribute(companyFile);
+                        RemoveReadOnlyFileAttribute(companyFile);
                         File.Delete(companyFile);
                     }
-                    if (!Directory.Exists(m_workingDir))
+                    if (!Directory.Exists(workingDir))
                     {
-                        Directory.CreateDirectory(m_workingDir);
+                        Directory.CreateDirectory(workingDir);
                     }
                     // The engine only ever works on this copy inside the working folder. The
                     // original path is touched again only when a recovered file is copied back
@@ -1259,13 +1248,13 @@ namespace DBRepairCore {
                     
                 Logger.WriteToLog("Exception occurs  " + e.Message);
                 Logger.WriteToLog("stackTrace " + e.StackTrace);
-                Directory.SetCurrentDirectory(m_curdir);
+                Directory.SetCurrentDirectory(curDir);
                 return (UInt64)(QBFD_ERRORS.QBFD_ERROR_DB_ASSERTION);
 	     }
 	// This is reached only after a successful copy, so the loop runs at most twice.
 	break;
 		}
-            Logger.WriteToLog(String.Format("{0} working directory and temp file name {1}...", m_workingDir, companyFile));
+            Logger.WriteToLog(String.Format("{0} working directory and temp file name {1}...", workingDir, companyFile));
             // The assertion check runs only while loginFlag is still 0, meaning no login
             // validation in this instance has set it yet.
             if (loginFlag == 0)
@@ -1336,7 +1325,7 @@ namespace DBRepairCore {
                 Logger.WriteToLog("Starting db diagnoses and repair enginge...");
                 // The step-upgrade flag is passed to the native side as a short, 1 or 0, not as a
                 // bool.
-                qbfd_error = DiagnoseAndRepairFileProblems(companyFile, m_forceFix6130, bForceUR, (short)((autoUpgradeFlag == true) ? 1 : 0));
+                qbfd_error = DiagnoseAndRepairFileProblems(companyFile, forceFix6130, bForceUR, (short)(autoUpgradeFlag ? 1 : 0));
                 // The flags returned by the engine are tested one by one with a mask, so any
                 // combination of bits can come back. The first four only count when the file did
                 // not go through the F-mode recovery (a recovered state of 1). The
@@ -1372,7 +1361,7 @@ namespace DBRepairCore {
                     {
                         try
                         {
-                            RemoveReadOnyFileAttribute(companyFile_orig);
+                            RemoveReadOnlyFileAttribute(companyFile_orig);
                             // The delete is allowed to fail quietly, because the overwrite copy on
                             // the next line replaces the file anyway. That copy is not wrapped in
                             // a try block, so any failure there leaves this method with an
@@ -1385,7 +1374,7 @@ namespace DBRepairCore {
                         File.Copy(recoveredfd_file.ToString(), companyFile_orig, true);
                         try
                         {
-                            RemoveReadOnyFileAttribute(recoveredfd_file.ToString());
+                            RemoveReadOnlyFileAttribute(recoveredfd_file.ToString());
                             File.Delete(recoveredfd_file.ToString());
                         }
                         catch (Exception)
@@ -1398,7 +1387,7 @@ namespace DBRepairCore {
                             // file is reopened in F and M modes.
                             if (File.Exists(companyFile_orig + ".TLG"))
                             {
-                                RemoveReadOnyFileAttribute(companyFile_orig + ".TLG");
+                                RemoveReadOnlyFileAttribute(companyFile_orig + ".TLG");
                                 File.Delete(companyFile_orig + ".TLG");
                             }
                         }
@@ -1418,7 +1407,7 @@ namespace DBRepairCore {
                 Util.KillDbProc();
                 try
                     {
-                        Util.DeleteDirectory(m_workingDir, true);
+                        Util.DeleteDirectory(workingDir, true);
                         Util.DeleteDirectory(tempWorkDir.ToString(),true);
                         // This is a relative path. It points into the application base folder
                         // because the current directory is still set there; it is restored only on
@@ -1432,7 +1421,7 @@ namespace DBRepairCore {
 
 
             // The caller's current directory is put back, as on the early returns above.
-            Directory.SetCurrentDirectory(m_curdir);
+            Directory.SetCurrentDirectory(curDir);
             Logger.WriteToLog("Exist Diagnose_RepairFileIssues....");
 
             CleanTempFiles();
@@ -1451,7 +1440,7 @@ namespace DBRepairCore {
         public void ValidateQB2011OlderVersion(string companyfile)
         {
             // The native call returns a short, and only 1 counts as older.
-            isFileOlderThanQB2011 = isDataBaseOlderThan2010(m_delegate, companyfile) == 1 ? true : false;
+            isFileOlderThanQB2011 = isDataBaseOlderThan2010(m_logDelegate, companyfile) == 1;
         }
     };
 

@@ -535,7 +535,7 @@ namespace DBRepairTool
                         // is given both backup paths.
                         Util.CreateCompanyFileBackup(CompanyFileFullPath, out backupFile, out backupTlgFile);
                         m_DBCore.bCompanyFileName = backupFile;
-                        m_DBCore.bTlgFileNmae = backupTlgFile;
+                        m_DBCore.bTlgFileName = backupTlgFile;
                         e.Result = m_DBCore.Diagnose_RepairFileIssues(CompanyFileFullPath, m_loginInfo.UserName, m_loginInfo.Password, m_forceFix6130, m_manualUR, autoUpgradeFlag);
                     }
                     catch (Exception ex)
@@ -727,7 +727,7 @@ namespace DBRepairTool
                                     m_statusUpdateDelegate("Checking file status");
                                     DBRepairCore.DBRepairCore.QBW_FILE_STATE fileState = m_DBCore.GetFileHealthStatus(CompanyFileFullPath, ref startOffset);
                                     Directory.SetCurrentDirectory(currentWorkingDir);
-                                    if (fileState == DBRepairCore.DBRepairCore.QBW_FILE_STATE._FS_LOGIN_ERROR)
+                                    if (fileState == DBRepairCore.DBRepairCore.QBW_FILE_STATE.VALIDE_QBW_FILE)
                                     {
                                         m_issueDetected = true;
                                         m_tracker.ProblemFound += 1;
@@ -744,7 +744,7 @@ namespace DBRepairTool
                                     }
                                     else
                                     {
-                                        // When the file is not in the login-error state, network
+                                        // When the file is not a valid company file, network
                                         // checks are switched off and the hard recovery runs
                                         // straight away.
                                         RunNDT = false;
@@ -3066,9 +3066,9 @@ namespace DBRepairTool
             m_statusUpdateDelegate("Checking file status");
             DBRepairCore.DBRepairCore.QBW_FILE_STATE qbwFileHealthChk = m_DBCore.GetFileHealthStatus(CompanyFileFullPath, ref startOffset);
             Logger.WriteToLog(string.Format("file state {0}", qbwFileHealthChk));
-            if (qbwFileHealthChk != DBRepairCore.DBRepairCore.QBW_FILE_STATE._FS_OK)
+            if (qbwFileHealthChk != DBRepairCore.DBRepairCore.QBW_FILE_STATE.VALIDE_QBW_FILE)
             {
-                if (qbwFileHealthChk == DBRepairCore.DBRepairCore.QBW_FILE_STATE._FS_CORRUPTED)
+                if (qbwFileHealthChk == DBRepairCore.DBRepairCore.QBW_FILE_STATE.QBW_TLG_FILE)
                 {
                     tlgBackupFile = CompanyFileFullPath;//filepath
                     tlg2BackupFile = srch.GetTlgFile(CompanyFileFullPath);//location where tlg file should have been
@@ -3170,7 +3170,7 @@ namespace DBRepairTool
                 }
                 Logger.WriteToLog("trying to restore company file");
                 string backupFileTemp = "";
-                if (qbwFileHealthChk == DBRepairCore.DBRepairCore.QBW_FILE_STATE._FS_CORRUPTED)
+                if (qbwFileHealthChk == DBRepairCore.DBRepairCore.QBW_FILE_STATE.QBW_TLG_FILE)
                 {
                     tlgBackupFile = CopyToBackupFolder(fi.DirectoryName, fi.Name);
                 }
@@ -3247,10 +3247,10 @@ namespace DBRepairTool
 
         private int isValidQBWFile(string qbwFile, ref string startOffset)
         {
-            // Returns 1 only when the file is in the login-error state. startOffset is filled in
+            // Returns 1 only when the file is a valid company file. startOffset is filled in
             // whatever the state is, and callers rely on that offset rather than on the return
             // value.
-            if (m_DBCore.GetFileHealthStatus(qbwFile, ref startOffset) == DBRepairCore.DBRepairCore.QBW_FILE_STATE._FS_LOGIN_ERROR)
+            if (m_DBCore.GetFileHealthStatus(qbwFile, ref startOffset) == DBRepairCore.DBRepairCore.QBW_FILE_STATE.VALIDE_QBW_FILE)
             {
                 return 1;
             }
