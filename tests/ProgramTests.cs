@@ -147,7 +147,7 @@ namespace Tests
                 tool.WaitFor(Screen.QBUpgradeScreen);
                 tool.Click("CancelBtn");
                 tool.WaitFor(Screen.QBFDUpgradeResultScreen);
-                Assert.Equal("QuickBooks Pro 2012", tool.Text("MulitiQBComboBox"));
+                Assert.Equal("QuickBooks Pro 2012", tool.Text("MultiQBComboBox"));
                 tool.Click("CancelBtn");
                 Assert.True(Logged(QuickBooksLog, old));
             }

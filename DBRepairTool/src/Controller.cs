@@ -87,7 +87,7 @@ namespace DBRepairTool
         /// <summary>
         /// Force Turning ON of Data Sync/DTD
         /// </summary>
-        private bool m_forceDayaSyncFix;
+        private bool m_forceDataSyncFix;
 
         /// <summary>
         /// Used for storing the state of the CheckBox. If selected, will only do NDT for remote computer.
@@ -250,7 +250,7 @@ namespace DBRepairTool
         /// <summary>
         /// This thread validates the version of the selected company file.
         /// </summary>
-        private Thread m_FileVersionValidateThead;
+        private Thread m_FileVersionValidateThread;
 
         public volatile bool autoUpgradeFlag;
         
@@ -428,8 +428,6 @@ namespace DBRepairTool
                 m_NWCore = new NetworkRepairCore.NetworkRepair();
                 m_NWCore.iniFile = NETWORKDIAG_INIFILE;
                 IsOSVistaORHigherVer = m_NWCore.IsOSVistaHigher();
-                WindowsIdentity wi = WindowsIdentity.GetCurrent();
-                WindowsPrincipal wp = new WindowsPrincipal(wi);
                 if (!m_NWCore.IsAdminUser())
                 {
                     m_extraNetworkDiagnoseMsg = NW_NOT_ADMIN_USER;
@@ -438,7 +436,7 @@ namespace DBRepairTool
                     Logger.WriteToFileInfo(NW_NOT_ADMIN_USER);
                     // For a non-admin user, network checks stay on only when no elevated process
                     // is needed.
-                    NeedAdminProcess = m_NWCore.IsEelevatedAdminPreviliageReq();
+                    NeedAdminProcess = m_NWCore.IsElevatedAdminPrivilegeReq();
                     RunNDT = !NeedAdminProcess;
                 }
                 else if (!m_NWCore.IsAdminPvgUser())
@@ -446,7 +444,7 @@ namespace DBRepairTool
                     Logger.WriteToLog("The User is an admin user now check if he has system privileges.");
                     NetworkCheckStatus = new NetworkRepairCore.NetworkConnectivityStatus();
                     NetworkCheckStatus.IsAdminUser = true;
-                    NeedAdminProcess = m_NWCore.IsEelevatedAdminPreviliageReq();
+                    NeedAdminProcess = m_NWCore.IsElevatedAdminPrivilegeReq();
                 }
                 Logger.WriteToLog("Is Admin Previliage required? " + NeedAdminProcess);
 
@@ -672,7 +670,9 @@ namespace DBRepairTool
                                     Logger.WriteToFileInfo("Invalid Username and password " + m_tracker.Result);
                                     GoToScreen(Screen.LoginWithMessage);
                                 }
-                                else if (result == 16UL || result == 2048UL || (result & 8UL) == 8UL || (result & 512UL) == 512UL)
+                                else if (result == (ulong)DBRepairCore.QBFD_ERRORS.QBFD_ERROR_DB_ASSERTION || result == 2048UL
+                                    || (result & (ulong)DBRepairCore.QBFD_ERRORS.QBFD_ERROR_DB_CORRUPTION) == (ulong)DBRepairCore.QBFD_ERRORS.QBFD_ERROR_DB_CORRUPTION
+                                    || (result & (ulong)DBRepairCore.QBFD_ERRORS.QBFD_ERROR_CORRUPT_DB_LIVING_IN_VALID_QBW_FILE) == (ulong)DBRepairCore.QBFD_ERRORS.QBFD_ERROR_CORRUPT_DB_LIVING_IN_VALID_QBW_FILE)
                                 {
                                     Logger.WriteToFileInfo("****return result" + result.ToString());
                                     m_issueRepaired = false;
@@ -1459,7 +1459,6 @@ namespace DBRepairTool
                     m_tracker.SelfService = 0;
                 }
                 m_tracker.UploadClicked = 1;
-                string s = string.Empty;
                 GoToScreen(Screen.Upload);
                 ThreadPool.QueueUserWorkItem(new WaitCallback(DoFileUpload));
             }
@@ -1871,7 +1870,7 @@ namespace DBRepairTool
                 System.IO.FileInfo fi = new System.IO.FileInfo(CompanyFileFullPath);
                 // The size is stored in megabytes, rounded to two places. For example, 5,242,880
                 // bytes gives 5.00.
-                m_tracker.FileSize = fi.Length > 0 ? Math.Round(((decimal)fi.Length / (decimal)(1024 * 1024)), 2) : 0;//BugFix- 687
+                m_tracker.FileSize = fi.Length > 0 ? Math.Round((decimal)fi.Length / (1024 * 1024), 2) : 0;//BugFix- 687
 
             }
             catch (Exception)
@@ -2061,7 +2060,7 @@ namespace DBRepairTool
         private void DoDataSyncFixSetUp(bool fix)
         {
             m_DBCore.SetColumnReorderStat(fix);
-            m_forceDayaSyncFix = fix;
+            m_forceDataSyncFix = fix;
         }   // DoFixSetUp
 
         #endregion // User Actions
@@ -2381,8 +2380,8 @@ namespace DBRepairTool
 
                     GoToScreen(Screen.Login);
                     m_uploadInfo.FileName = CompanyFileFullPath;
-                    m_FileVersionValidateThead = new Thread(new ThreadStart(ValidateQBFileVersion));
-                    m_FileVersionValidateThead.Start();
+                    m_FileVersionValidateThread = new Thread(new ThreadStart(ValidateQBFileVersion));
+                    m_FileVersionValidateThread.Start();
                     return;
                 }
             }
@@ -2409,7 +2408,7 @@ namespace DBRepairTool
                 StringBuilder nbuf = new StringBuilder("");
                 // Mapped drive paths are replaced by their UNC form when the conversion succeeds
                 // and returns text. Otherwise the given path is kept.
-                if (DBRepairCore.DBRepairCore.GetUncPathFromLocalPath(sFileName, nbuf) == 0 && nbuf.Length > 0)
+                if (DBRepairCore.DBRepairCore.GetUncPathFromLocalPath(sFileName, nbuf) == DBRepairCore.DBRepairCore.NO_ERROR && nbuf.Length > 0)
                 {
                     sFileName = nbuf.ToString();
                     Logger.WriteToLog("UNC Conversion for mapped drive is " + sFileName);
@@ -2440,7 +2439,7 @@ namespace DBRepairTool
                 {
                     // Reading the access control list raises an exception for a file that cannot
                     // be reached, and that makes the selection fail.
-                    System.Security.AccessControl.FileSecurity ac = System.IO.File.GetAccessControl(sFileName);
+                    System.IO.File.GetAccessControl(sFileName);
                 }
                 catch (UnauthorizedAccessException ex)
                 {
@@ -2829,15 +2828,15 @@ namespace DBRepairTool
             }
         }
 
-        private void stopProcess(string File)
+        private void stopProcess(string processName)
         {
             // Every process whose name equals the argument exactly is ended.
-            System.Diagnostics.Process[] RunningProcess = System.Diagnostics.Process.GetProcesses();
-            for (int i = 0; i <= RunningProcess.GetUpperBound(0); i++)
+            System.Diagnostics.Process[] runningProcesses = System.Diagnostics.Process.GetProcesses();
+            for (int i = 0; i <= runningProcesses.GetUpperBound(0); i++)
             {
-                if (RunningProcess[i].ProcessName == File)
+                if (runningProcesses[i].ProcessName == processName)
                 {
-                    RunningProcess[i].Kill();
+                    runningProcesses[i].Kill();
                 }
             }
         }   // stopProcess
@@ -2856,7 +2855,7 @@ namespace DBRepairTool
             out bool remoteHost, out bool localHost, out bool enableNwCheck, out string versionString)
         {
             fix6130 = m_forceFix6130;
-            fixDataSync = m_forceDayaSyncFix;
+            fixDataSync = m_forceDataSyncFix;
             remoteHost = m_remoteHostNDT;
             localHost = m_localHostNDT;
             // For cases like wrong os version or privilege issues and not-admin issues, networkcheckstatus is null.
@@ -2983,9 +2982,9 @@ namespace DBRepairTool
         private bool QBServersCheck(bool bRepair)
         {
             Hashtable h = m_NWCore.GetServerList();
-            // The name is inverted: true means at least one server is not running, or failed to
-            // restart within the 10-second limit.
-            bool bAllRunning = false;
+            // True means at least one server is not running, or failed to restart within the
+            // 10-second limit.
+            bool bAnyNotRunning = false;
             foreach (DictionaryEntry entry in h)
             {
                 try
@@ -3013,7 +3012,7 @@ namespace DBRepairTool
                             if (SvcMgr.StartService(sc, 10) != SvcMgr.smReturnCodes.Success)
                             {
                                 Logger.WriteToLog(displayName + " Failed to restart...");
-                                bAllRunning = true;
+                                bAnyNotRunning = true;
                             }
                             else
                             {
@@ -3024,7 +3023,7 @@ namespace DBRepairTool
                         else
                         {
                             Logger.WriteToLog(displayName + " Server not Running...");
-                            bAllRunning = true;
+                            bAnyNotRunning = true;
                         }
                     }
                 }
@@ -3033,7 +3032,7 @@ namespace DBRepairTool
                     Logger.WriteToLog("Failure while starting/checking Server");
                 }
             }
-            return bAllRunning;
+            return bAnyNotRunning;
         }
 
         //-6150 recovery method: restores the company file from the ADR copy and replays the transaction log files.
@@ -3199,11 +3198,11 @@ namespace DBRepairTool
                         FileInfo fiTlg2BackupFile = new FileInfo(tlg2BackupFile);
                         if (fiTlg2BackupFile.Length / 1024 > 320)
                         {
-                            int rett = m_DBCore.RecoveryDbUsingTlgFile(backupFileTemp, tlg2BackupFile);
-                            if (rett == 1 && ret != 1)
+                            int tlgRet = m_DBCore.RecoveryDbUsingTlgFile(backupFileTemp, tlg2BackupFile);
+                            if (tlgRet == 1 && ret != 1)
                             {
                                 m_statusUpdateDelegate("Recovered corrupted company file sucessfully");
-                                ret = rett;
+                                ret = tlgRet;
                             }
                         }
                     }
@@ -3212,11 +3211,11 @@ namespace DBRepairTool
                         FileInfo fiTlg2BackupFile = new FileInfo(m_DBCore.TLG_FileName);
                         if (fiTlg2BackupFile.Length / 1024 > 320)
                         {
-                            int rett = m_DBCore.RecoveryDbUsingTlgFile(backupFileTemp, m_DBCore.TLG_FileName);
-                            if (rett == 1 && ret != 1)
+                            int tlgRet = m_DBCore.RecoveryDbUsingTlgFile(backupFileTemp, m_DBCore.TLG_FileName);
+                            if (tlgRet == 1 && ret != 1)
                             {
                                 m_statusUpdateDelegate("Recovered corrupted company file sucessfully");
-                                ret = rett;
+                                ret = tlgRet;
                             }
 
                         }
@@ -3318,10 +3317,10 @@ namespace DBRepairTool
         /// </summary>
         public void WaitForQBFileVersionThread()
         {
-            if (m_FileVersionValidateThead != null)
+            if (m_FileVersionValidateThread != null)
             {
                 //wait for v to come out of database/file.
-                m_FileVersionValidateThead.Join();
+                m_FileVersionValidateThread.Join();
             }
         }
 

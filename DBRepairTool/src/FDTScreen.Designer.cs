@@ -9,7 +9,7 @@ namespace DBRepairTool
         private Label UploadStatusLabel, CustInfoMessage, HostErrorLabel, NDTQueryError, VersionLabel;
         private Panel FileSelectPanel, LoginPanel, ProgressPanel, NoSuccessPanel, CustomerPanel, UploadPanel;
         private Panel AdvancedPanel, NDTOptionsPanel, HostingPanel, NDTQueryPanel, SharingPanel, UpgradePanel, BottomPanel;
-        private ComboBox CompanyFileComboBox, MulitiQBComboBox;
+        private ComboBox CompanyFileComboBox, MultiQBComboBox;
         private Button BrowseButton, DiagnoseButton, LoginButton, UseADRButton, UploadButton, ResumeButton;
         private Button CheckConnectivityButton, AcceptBtn, CancelBtn;
         private TextBox UserNameText, PasswordText, FirstName, LastName, EmailID, PhoneNumber, CaseID;
@@ -22,7 +22,7 @@ namespace DBRepairTool
         private RichTextBox UploadMessage;
         private OpenFileDialog OpenCompanyFileDialog;
 
-        // Built at run time by ResizeAndSetNetworkResultWidgest.
+        // Built at run time by ResizeAndSetNetworkResultWidgets.
         private Panel NetworkResultPanel;
         private RichTextBox NetworkResultDetail, NetworkResultSummary;
         private Label NetworkResultSummaryTitle, NetworkResultBody, NetworkResultBodySuffix, NetworkResultBodySuffix1;
@@ -171,8 +171,8 @@ namespace DBRepairTool
 
             UpgradePanel = ContentPanel("UpgradePanel", 200);
             Place(UpgradePanel, new Label(), "UpgradeLabel", 20, 10, 550, 20, "Open the upgraded company file in:");
-            MulitiQBComboBox = Place(UpgradePanel, new ComboBox(), "MulitiQBComboBox", 20, 35, 300, 24, "");
-            MulitiQBComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
+            MultiQBComboBox = Place(UpgradePanel, new ComboBox(), "MultiQBComboBox", 20, 35, 300, 24, "");
+            MultiQBComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
 
             BottomPanel = Place(this, new Panel(), "BottomPanel", 0, 400, 600, 60, "");
             AcceptBtn = Place(BottomPanel, new Button(), "AcceptBtn", 320, 15, 130, 30, "Open QuickBooks");

@@ -23,8 +23,8 @@ namespace DBRepairTool
         private const string RESUME_UPLOAD = "Resuming the upload...";
         private const string NW_HELP_URL = "http://support.vendor.example/support/network-setup";
         private const string FILE_PLACEHOLDER = "Browse to your company file";
-        // The shell's CSIDL_NETWORK; it also serves as the left margin of the network results.
-        private const int CSIDL_NETWORK = 0x0012;
+        // The left margin of the network results' support link and firewall status.
+        private const int NETWORK_RESULT_LEFT = 18;
 
         private const string FAILED_TOP = "We could not repair your company file.";
         private const string FAILED_TEXT = "Restore a recent backup of the company file, or contact support.";
@@ -166,12 +166,12 @@ namespace DBRepairTool
                     m_controller.autoUpgradeFlag = true;
                     break;
                 case Screen.QBFDUpgradeResultScreen:
-                    MulitiQBComboBox.Items.Clear();
+                    MultiQBComboBox.Items.Clear();
                     foreach (QBProducts.InstalledProductElement product in new QBProducts().InstalledQBProducts)
                     {
-                        MulitiQBComboBox.Items.Add(product.Name);
+                        MultiQBComboBox.Items.Add(product.Name);
                     }
-                    MulitiQBComboBox.SelectedIndex = MulitiQBComboBox.Items.Count > 0 ? 0 : -1;
+                    MultiQBComboBox.SelectedIndex = MultiQBComboBox.Items.Count > 0 ? 0 : -1;
                     UpgradePanel.Visible = true;
                     break;
                 case Screen.DiagnoseRepair:

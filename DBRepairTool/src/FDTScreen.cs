@@ -179,11 +179,11 @@ namespace DBRepairTool
             if (m_NetworkResultDispParams != null)
             {
                 // A null list adds no result panel, so the form keeps its size.
-                ResizeAndSetNetworkResultWidgest(m_NetworkResultDispParams.Count);
+                ResizeAndSetNetworkResultWidgets(m_NetworkResultDispParams.Count);
             }
         }
 
-        private void ResizeAndSetNetworkResultWidgest(int count)
+        private void ResizeAndSetNetworkResultWidgets(int count)
         {
             NetworkResultDetail = new RichTextBox();
             NetworkResultPanel = new Panel();
@@ -209,7 +209,7 @@ namespace DBRepairTool
             // 
             // NetworkResultSupportLink
             // 
-            NetworkResultSupportLink.Location = new Point(CSIDL_NETWORK, 85+5);
+            NetworkResultSupportLink.Location = new Point(NETWORK_RESULT_LEFT, 85+5);
             NetworkResultSupportLink.Name = "NetworkResultSupportLink";
             NetworkResultSupportLink.Size = new System.Drawing.Size(545 - 27, 40);
             NetworkResultSupportLink.AutoSize = true;
@@ -269,7 +269,7 @@ namespace DBRepairTool
             NetworkResultBodySuffix1.TabIndex = 220;
             NetworkResultBodySuffix1.Text = "";
 
-            NetworkResultForFirewallPortOpenStatus.Location = new Point(CSIDL_NETWORK, 120);
+            NetworkResultForFirewallPortOpenStatus.Location = new Point(NETWORK_RESULT_LEFT, 120);
             NetworkResultForFirewallPortOpenStatus.Name = "NetworkResultForFirewallPortOpenStatus";
             NetworkResultForFirewallPortOpenStatus.Size = new System.Drawing.Size(545 - 27, 40);
             NetworkResultForFirewallPortOpenStatus.AutoSize = false;
@@ -534,14 +534,14 @@ namespace DBRepairTool
                 string selected_version = "";
                 // With one installed version it is used without a selection. With several, the
                 // combo box selection is used. With none, the screen closes.
-                if (MulitiQBComboBox.Items.Count == 1)
+                if (MultiQBComboBox.Items.Count == 1)
                 {
-                    selected_version = MulitiQBComboBox.Items[0].ToString();
+                    selected_version = MultiQBComboBox.Items[0].ToString();
                     
                 }
-                else if (MulitiQBComboBox.Items.Count > 1)
+                else if (MultiQBComboBox.Items.Count > 1)
                 {
-                    selected_version = MulitiQBComboBox.SelectedItem.ToString();
+                    selected_version = MultiQBComboBox.SelectedItem.ToString();
                 }
                 else
                 {

@@ -85,7 +85,7 @@ namespace NetworkRepairCore
             }
         }
 
-        public bool IsEelevatedAdminPreviliageReq()
+        public bool IsElevatedAdminPrivilegeReq()
         {
             return IsOSVistaHigher() && !IsAdminPvgUser();
         }
