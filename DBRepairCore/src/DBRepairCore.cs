@@ -582,12 +582,10 @@ namespace DBRepairCore {
 
         public string DiagnoseFileProblem(string companyFile)
         {
-            string diagBeginLine = "Starting the diagnose for file : " + companyFile;
-            Logger.WriteToFileInfo(diagBeginLine);
+            Logger.WriteToFileInfo("Starting the diagnose for file : " + companyFile);
             string retCode = DBRepairCore.FAILURE;
             int iRetCode = DiagnoseProblem(m_logDelegate, companyFile);
-            string driverEndLine = "Diagnose Completed for file : " + companyFile;
-            Logger.WriteToFileInfo(driverEndLine);
+            Logger.WriteToFileInfo("Diagnose Completed for file : " + companyFile);
 
             // A non-zero native result means the diagnosis succeeded. This is the reverse of the
             // usual zero-for-success pattern.
@@ -603,11 +601,10 @@ namespace DBRepairCore {
             // The termination callback is registered before validation, so the native side can
             // kill the database processes while it runs.
             SetTerminateDbProc(m_terminatedbProc);
-            string diagBeginLine = "Starting the diagnose for file : " + companyFile;
             // The status callback is also stored for RunDbInFMode's messages; before any login
             // they go nowhere.
             m_progressFunc = statusUpdateDelegate;
-            Logger.WriteToLog(diagBeginLine);
+            Logger.WriteToLog("Starting the diagnose for file : " + companyFile);
             // The result is kept in loginFlag. A non-zero value later makes the repair skip its
             // assertion check.
             loginFlag = ValidateUserIdPassword(statusUpdateDelegate, m_logDelegate, companyFile, userName, password);
@@ -825,11 +822,11 @@ namespace DBRepairCore {
             string companyFileBackup = null;
             Util.KillDbProc();
              string curDir = Directory.GetCurrentDirectory();
-            string companyfile_copy = "";
+            string startOffset = "";
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
             SetTerminateDbProc(m_terminatedbProc);
 
-            QBW_FILE_STATE fileStat = this.GetFileHealthStatus(companyfile, ref companyfile_copy);
+            QBW_FILE_STATE fileStat = this.GetFileHealthStatus(companyfile, ref startOffset);
             if (fileStat == QBW_FILE_STATE.VALIDE_QBW_FILE)
             {
                 // The backup is taken before any native call changes the file. It is copied back

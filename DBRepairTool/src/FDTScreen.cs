@@ -590,7 +590,7 @@ namespace DBRepairTool
 
                 // A blank tracker result is marked as a user cancel before cancelling, so the
                 // cancel is still recorded.
-                if (string.IsNullOrWhiteSpace(m_controller.m_tracker.Result) || string.IsNullOrWhiteSpace(m_controller.m_tracker.Result))
+                if (string.IsNullOrWhiteSpace(m_controller.m_tracker.Result))
                 {
                     m_controller.m_tracker.Result = "UsercancelDig";
                 }
